@@ -22,7 +22,7 @@ namespace AnnotationTests
         }
 
         /// <summary>Runs the action on the first visible form that matches, once it is open.</summary>
-        private static void WhenOpen(Func<Form, bool> match, Action<Form> action)
+        private static Timer WhenOpen(Func<Form, bool> match, Action<Form> action)
         {
             Timer timer = new Timer { Interval = 100 };
             timer.Tick += (sender, e) =>
@@ -34,6 +34,7 @@ namespace AnnotationTests
                 action(form);
             };
             timer.Start();
+            return timer;
         }
 
         private static T Find<T>(Form form, string name) where T : Control
@@ -59,9 +60,9 @@ namespace AnnotationTests
             return string.Concat(form.GetType().GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Where(f => f.FieldType == typeof(string)).Select(f => "|" + f.GetValue(form)));
         }
 
-        private static void Answer(string caption, DialogResult answer)
+        private static Timer Answer(string caption, DialogResult answer)
         {
-            WhenOpen(f => f.Text == caption, f => f.DialogResult = answer);
+            return WhenOpen(f => f.Text == caption, f => f.DialogResult = answer);
         }
 
         private uint OpenSettings(Action<Form> action)
@@ -130,10 +131,17 @@ namespace AnnotationTests
                 Assert.Equal(new[] { "None", "Serial1", "Serial2", "Lan1" }, ports.Items.Cast<string>());
                 Assert.Equal("None", ports.Text);
 
+                Timer guard = Answer("Port protocol conflict", DialogResult.Cancel);
+                Choose(ports, "Lan1");
+                Click(form, "buttonApply");
+                guard.Dispose();
+                Assert.Equal("Lan1", Get("SensorIOControl/Sensors/Annotation/PortNo"));
+                Assert.Equal("Nmea", Get("SensorIOControl/HWPortManager/Lan1/Protocol"));
+
                 Choose(ports, "Serial2");
                 Answer("Port protocol conflict", DialogResult.Cancel);
                 Click(form, "buttonApply");
-                Assert.Equal("None", ports.Text);
+                Assert.Equal("Lan1", ports.Text);
                 Assert.Equal("Serial2", Get("SensorIOControl/Sensors/Motion/PortNo"));
                 Assert.Equal("Tss1", Get("SensorIOControl/HWPortManager/Serial2/Protocol"));
 

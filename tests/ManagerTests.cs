@@ -141,8 +141,8 @@ namespace AnnotationTests
                 "set AnnotationManager/EventCounterAddDistance 1", "set AnnotationManager/EventCounterAddText 1", "set AnnotationManager/EventCounterText TEXT",
                 "pos 54.5 -10.25 12.3456", "event");
             Assert.Matches(@"^4 \d\d:\d\d:\d\d 5430\.0000,N,01015\.0000,W 12\.346 TEXT $", (string)Get(host, "AnnotationManager/AnnotationText"));
-            string time = DateTime.UtcNow.ToString("HH:mm");
-            Assert.Contains(" " + time, (string)Get(host, "AnnotationManager/AnnotationText"));
+            TimeSpan markTime = TimeSpan.Parse(((string)Get(host, "AnnotationManager/AnnotationText")).Substring(2, 8));
+            Assert.True(Math.Abs((DateTime.UtcNow.TimeOfDay - markTime).TotalSeconds) < 5 || DateTime.UtcNow.TimeOfDay.TotalSeconds < 5);
 
             Run(host, "pos -0.5 0.25 1", "event");
             Assert.Contains(" 0030.0000,S,00015.0000,E 1.000 ", (string)Get(host, "AnnotationManager/AnnotationText"));
