@@ -43,23 +43,23 @@ namespace AnnotationHost
             ((IObjectRunControl)Manager).Start();
 
             // The host's other components, held in the parameter server's own store.
-            Seed("TransceiverMgr/Replay", 0);
-            Seed("SensorIOControl/HWPortManager/AvailablePorts", "Serial1,Serial2,Lan1,Replay1");
-            Seed("SensorIOControl/AvailableSensors", "GPS,Motion,Annotation");
-            Seed("SensorIOControl/HWPortManager/Serial1/Protocol", "Nmea");
-            Seed("SensorIOControl/HWPortManager/Serial2/Protocol", "Tss1");
-            Seed("SensorIOControl/HWPortManager/Lan1/Protocol", "None");
-            Seed("SensorIOControl/HWPortManager/Replay1/Protocol", "None");
-            Seed("SensorIOControl/Sensors/GPS/PortNo", "Serial1");
-            Seed("SensorIOControl/Sensors/Motion/PortNo", "Serial2");
-            Seed("SensorIOControl/Sensors/Annotation/PortNo", "None");
+            Write("TransceiverMgr/Replay", 0);
+            Write("SensorIOControl/HWPortManager/AvailablePorts", "Serial1,Serial2,Lan1,Replay1");
+            Write("SensorIOControl/AvailableSensors", "GPS,Motion,Annotation");
+            Write("SensorIOControl/HWPortManager/Serial1/Protocol", "Nmea");
+            Write("SensorIOControl/HWPortManager/Serial2/Protocol", "Tss1");
+            Write("SensorIOControl/HWPortManager/Lan1/Protocol", "None");
+            Write("SensorIOControl/HWPortManager/Replay1/Protocol", "None");
+            Write("SensorIOControl/Sensors/GPS/PortNo", "Serial1");
+            Write("SensorIOControl/Sensors/Motion/PortNo", "Serial2");
+            Write("SensorIOControl/Sensors/Annotation/PortNo", "None");
 
             int cookie, result;
             object value;
             Server.Subscribe("Local/AnnotationManager/AnnotationText", this, out cookie, out value, out result);
         }
 
-        private int Seed(string name, object value)
+        private int Write(string name, object value)
         {
             int result;
             Server.SetParameter("Local/" + name, value, out result);
@@ -90,7 +90,7 @@ namespace AnnotationHost
                     break;
                 case "set" when args.Length == 2:
                     int number;
-                    output.WriteLine("result " + Seed(args[0], int.TryParse(args[1], out number) ? (object)number : args[1]));
+                    output.WriteLine("result " + Write(args[0], int.TryParse(args[1], out number) ? (object)number : args[1]));
                     break;
                 case "get" when args.Length == 1:
                     object value;

@@ -289,29 +289,29 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.Provider
         public void SubscribeEx_r(string parameterName, object notificationCallback, int cookie, out int result)
         {
             object value;
-            SubscribeEx1_r(parameterName, notificationCallback, out cookie, out value, out result, cookie);
+            Subscribe(parameterName, notificationCallback, cookie, out value, out result);
         }
 
         public void SubscribeEx1_r(string parameterName, object notificationCallback, out int cookie, out object parameterValue, out int result)
         {
-            SubscribeEx1_r(parameterName, notificationCallback, out cookie, out parameterValue, out result, 0);
+            cookie = Subscribe(parameterName, notificationCallback, 0, out parameterValue, out result);
         }
 
-        private void SubscribeEx1_r(string parameterName, object notificationCallback, out int cookie, out object parameterValue, out int result, int givenCookie)
+        /// <summary>Returns the cookie: the given one, or a new one for 0.</summary>
+        private int Subscribe(string parameterName, object notificationCallback, int givenCookie, out object parameterValue, out int result)
         {
             ParameterBase parameter = Find(parameterName, out result);
             IParameterSubscriber2 callback = notificationCallback as IParameterSubscriber2;
-            cookie = 0;
             parameterValue = null;
             if (parameter == null)
-                return;
+                return 0;
             if (callback == null)
             {
                 result = Fail("The callback is no IParameterSubscriber2");
-                return;
+                return 0;
             }
-            cookie = parameter.Subscribe(callback, givenCookie);
             parameterValue = parameter.Value;
+            return parameter.Subscribe(callback, givenCookie);
         }
 
         public void CloseSubscriptionEx_r(string parameterName, int cookie, out int result)

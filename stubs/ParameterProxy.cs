@@ -40,6 +40,7 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
         private string fullName;
         private int cookie;
         internal ParameterProxySet Set;
+        internal ControlBinding Binding;
 
         public string Name { get; private set; }
 
@@ -121,8 +122,9 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
             ServerValue(vPar);
         }
 
-        protected virtual void ServerValue(object value)
+        private void ServerValue(object value)
         {
+            Binding?.Show(value);
             serverValue = value;
             Raise(value, ChangeType.valueChanged);
         }
@@ -210,36 +212,25 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
 
     public class GUIStringParameter : StringParameterProxy
     {
-        private ControlBinding binding;
-
         public void Attach(TextBox textBox)
         {
-            binding = new ControlBinding(textBox, value => textBox.Text = Convert.ToString(value, CultureInfo.InvariantCulture));
+            Binding = new ControlBinding(textBox, value => textBox.Text = Convert.ToString(value, CultureInfo.InvariantCulture));
             textBox.TextChanged += (sender, e) =>
             {
-                if (!binding.Showing)
+                if (!Binding.Showing)
                     SetValue(textBox.Text);
             };
-        }
-
-        protected override void ServerValue(object value)
-        {
-            if (binding != null)
-                binding.Show(value);
-            base.ServerValue(value);
         }
     }
 
     public class GUIIntParameter : IntParameterProxy
     {
-        private ControlBinding binding;
-
         public void Attach(CheckBox checkBox)
         {
-            binding = new ControlBinding(checkBox, value => checkBox.Checked = ToInt(value) != 0);
+            Binding = new ControlBinding(checkBox, value => checkBox.Checked = ToInt(value) != 0);
             checkBox.CheckedChanged += (sender, e) =>
             {
-                if (!binding.Showing)
+                if (!Binding.Showing)
                     SetValue(checkBox.Checked ? 1 : 0);
             };
         }
@@ -247,19 +238,12 @@ namespace Lornevia.CommonAndInterfaces.Utility.Parameter.User
         /// <summary>A server value outside the control's range is shown held to that range.</summary>
         public void Attach(NumericUpDown numericUpDown)
         {
-            binding = new ControlBinding(numericUpDown, value => numericUpDown.Value = Math.Min(numericUpDown.Maximum, Math.Max(numericUpDown.Minimum, ToInt(value))));
+            Binding = new ControlBinding(numericUpDown, value => numericUpDown.Value = Math.Min(numericUpDown.Maximum, Math.Max(numericUpDown.Minimum, ToInt(value))));
             numericUpDown.ValueChanged += (sender, e) =>
             {
-                if (!binding.Showing)
+                if (!Binding.Showing)
                     SetValue((int)numericUpDown.Value);
             };
-        }
-
-        protected override void ServerValue(object value)
-        {
-            if (binding != null)
-                binding.Show(value);
-            base.ServerValue(value);
         }
     }
 
