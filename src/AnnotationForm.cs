@@ -477,7 +477,7 @@ namespace Lornevia.EchoSounderViews.Annotation
         }
  
         /// <summary>
-        /// Returns 0 for OK and 1 for any other dialog result. It also returns 0 when an exception
+        /// Returns 0 for OK and 1 for any other dialog result. It also returns 1 when an exception
         /// is swallowed. LoadState runs before ShowDialog so the saved position applies on show.
         /// </summary>
         public uint Activate(int lModeless)
@@ -510,7 +510,7 @@ namespace Lornevia.EchoSounderViews.Annotation
             catch (Exception)
             {
             }
-            return 0;
+            return 1;
         }
  
         #endregion
@@ -626,6 +626,10 @@ namespace Lornevia.EchoSounderViews.Annotation
             {
                 paramSetPortProtocols.Terminate();
             }
+            if (paramSetSensorPorts != null)
+            {
+                paramSetSensorPorts.Terminate();
+            }
         }
  
         private void ReleaseServices()
@@ -667,6 +671,10 @@ namespace Lornevia.EchoSounderViews.Annotation
             availablePortsList = args.parameterValue.ToString().Split(',');
             if (availablePortsList != null)
             {
+                // The ports are listed anew after the designer's "None" entry, and the shown port
+                // is selected again.
+                while (comboBoxAnnotationPort.Items.Count > 1)
+                    comboBoxAnnotationPort.Items.RemoveAt(1);
                 foreach (String protocol in availablePortsList)
                 {
                     if (!protocol.Contains("eplay"))
@@ -674,6 +682,7 @@ namespace Lornevia.EchoSounderViews.Annotation
                         comboBoxAnnotationPort.Items.Add(protocol);
                     }
                 }
+                comboBoxAnnotationPort.SelectedIndex = comboBoxAnnotationPort.FindStringExact(annotationPort.GetValue());
             }
  
             if (availablePortsList != null && availablePortsList.Length > 0)
@@ -917,6 +926,7 @@ namespace Lornevia.EchoSounderViews.Annotation
             form.NotifyActiveSourceChanged(serverApplicationPrefix);
             form.Initialize(p);
             form.ShowDialog();
+            form.Dispose();
         }
  
         #endregion

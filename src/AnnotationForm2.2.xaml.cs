@@ -97,10 +97,11 @@ namespace Lornevia.EchoSounderViews.Annotation
 			{
 				if (s.StartsWith("Serial") || s.StartsWith("Lan"))
 				{
-					// Only a space after index 4 counts. Example: for "Serial 2" the last space is
-					// at 6, so the result is the localized "Serial" text followed by " 2".
+					// Only a space after the prefix counts. Example: for "Serial 2" the last space is
+					// at 6, so the result is the localized "Serial" text followed by " 2"; for
+					// "Lan 2" it is at 3.
 					int index = s.LastIndexOf(' ');
-					if (index > 4)
+					if (index > 2)
 					{
 						string no = s.Substring(index);
 						if (s.StartsWith("Serial"))
@@ -581,8 +582,8 @@ namespace Lornevia.EchoSounderViews.Annotation
 			set 
 			{
 				manualText = value;
-				// Apply is enabled only once the text is longer than one character.
-				if (manualText != null && manualText.Length > 1)
+				// Apply is enabled once there is text.
+				if (manualText != null && manualText.Length > 0)
 				{
 					this.ApplyIsEnabled = true;
 				}

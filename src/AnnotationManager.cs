@@ -62,9 +62,8 @@ namespace Lornevia.EchoSounderViews.Annotation
                 else
                     annotationNumber = 0;
             }
-            // The field must hold the new number before the next call. SetParameterByTime_r runs
-            // EventCounterChanged before the provider stores the value, and EventCounterChanged
-            // formats from this field.
+            // The field takes the new number with the mark's time; SetParameterByTime_r then
+            // builds the mark from it.
             eventCounter.SetValue(annotationNumber, time);
 
             int result;
@@ -146,7 +145,9 @@ namespace Lornevia.EchoSounderViews.Annotation
                 // Check application name
                 if (applicationName.ToUpper() != "BI60")
                 {
-                    // Create timer
+                    // Create timer. One from an earlier Start is disposed first.
+                    if (tmrThreadingTimer != null)
+                        tmrThreadingTimer.Dispose();
                     tmrThreadingTimer = new System.Threading.Timer(new System.Threading.TimerCallback(ThreadingTimerCallback), null, System.Threading.Timeout.Infinite, 0);
 
                     // Start timer?
@@ -261,6 +262,11 @@ namespace Lornevia.EchoSounderViews.Annotation
                 // The storage object kept from loading is passed. If it is null, SaveConfiguration
                 // has nothing to write to.
                 SaveConfiguration(configurationStorage);
+
+                // The timer goes with the services; Start creates a new one.
+                if (tmrThreadingTimer != null)
+                    tmrThreadingTimer.Dispose();
+                tmrThreadingTimer = null;
             }
             catch (Exception ex)
             {
@@ -478,9 +484,8 @@ namespace Lornevia.EchoSounderViews.Annotation
         }
 
         /// <summary>
-        /// Unlike SetParameter_r, the change handlers here run before the provider stores the
-        /// value. A handler that reads its own field therefore sees whatever the field held before
-        /// this call.
+        /// As in SetParameter_r, the provider stores the value before the change handlers run, so
+        /// the handlers see the new value.
         /// </summary>
         public void SetParameterByTime_r(string parameterName, object parameterValue, ulong time, out int result)
         {
@@ -497,14 +502,14 @@ namespace Lornevia.EchoSounderViews.Annotation
                     annotationText.TimedUpdate((string)parameterValue, time);
             }
 
+            paramProv.SetParameterByTime_r(parameterName, parameterValue, time, out result);
+
             if (parameterName == "EventCounter")
                 EventCounterChanged(time);
             else if (parameterName == "TimerInterval")
                 TimerIntervalChanged();
             else if (parameterName == "TimerActive")
                 TimerActiveChanged();
-
-            paramProv.SetParameterByTime_r(parameterName, parameterValue, time, out result);
         }
 
         public void CloseSubscriptionEx_r(string parameterName, int cookie, out int result)

@@ -158,8 +158,8 @@ namespace Lornevia.EchoSounderViews.Annotation
 		}
 
 		/// <summary>
-		/// Always shown modally, whatever lModeless says. Returns 0 for OK and 1 otherwise. It also
-		/// returns 0 if showing the dialog throws.
+		/// Always shown modally, whatever lModeless says. Returns 0 for OK and 1 otherwise, also
+		/// if showing the dialog throws.
 		/// </summary>
 		public uint Activate(int lModeless)
 		{
@@ -173,7 +173,7 @@ namespace Lornevia.EchoSounderViews.Annotation
 			catch (Exception)
 			{
 			}
-			return(0);
+			return(1);
 		}
 
 		#endregion

@@ -177,6 +177,26 @@ namespace AnnotationTests
         }
 
         [Fact]
+        public void TimeStampedWritesRunTheHandlersWithTheNewValue()
+        {
+            Host host = Start();
+            ulong time = (ulong)DateTime.Now.ToFileTime();
+            int result;
+            host.Server.SetParameterByTime("Local/AnnotationManager/EventCounter", 7, time, null, out result);
+            Assert.Equal("7 ", Get(host, "AnnotationManager/AnnotationText"));
+
+            host.Server.SetParameterByTime("Local/AnnotationManager/TimerInterval", 1, time, null, out result);
+            host.Server.SetParameterByTime("Local/AnnotationManager/TimerActive", 1, time, null, out result);
+            Thread.Sleep(2300);
+            Assert.True(Marks() >= 3);
+
+            host.Server.SetParameterByTime("Local/AnnotationManager/TimerInterval", 3600, time, null, out result);
+            int marks = Marks();
+            Thread.Sleep(1500);
+            Assert.Equal(marks, Marks());
+        }
+
+        [Fact]
         public void TheApplicationBI60HasNoTimedMarksAndNoInfoText()
         {
             Host host = Start("bi60");
