@@ -87,7 +87,7 @@ namespace Lornevia.EchoSounderViews.Annotation
         // Private classes
         private class SerialPortProtocolParameter : StringParameterProxy
         {
-            public string serialPort;
+            public string port;
         }
  
         /// <summary>
@@ -577,36 +577,36 @@ namespace Lornevia.EchoSounderViews.Annotation
         private void InitializeParameters(object srv)
         {
             paramSet = new ParameterProxySet(srv);
-            string localString = "AnnotationManager/";
-            string managerString = "SensorIOControl/Sensors/";
+            string moduleRelativePath = "AnnotationManager/";
+            string sensorRelativePath = "SensorIOControl/Sensors/";
             paramSet.Add(availablePorts.Initialize("SensorIOControl/HWPortManager/" + AvailablePortsString));
             availablePorts.ValueChangeEvent += new ParameterProxy.ValueChangeEventHandler(AvailablePortsChanged);
-            paramSet.Add(annotationPort.Initialize(managerString + annotationSensorString + "/" + SensorPortNoString));
+            paramSet.Add(annotationPort.Initialize(sensorRelativePath + annotationSensorString + "/" + SensorPortNoString));
             annotationPort.ValueChangeEvent += new ParameterProxy.ValueChangeEventHandler(AnnotationPortChanged);
             paramSet.Add(availableSensors.Initialize("SensorIOControl/AvailableSensors"));
             availableSensors.ValueChangeEvent += new ParameterProxy.ValueChangeEventHandler(AvailableSensorsChanged);
  
-            paramSet.Add(annotationText.Initialize(localString + "AnnotationText"));
+            paramSet.Add(annotationText.Initialize(moduleRelativePath + "AnnotationText"));
             annotationText.Attach(this.textBoxAnnotationText);
-            paramSet.Add(timerActive.Initialize(localString + "TimerActive"));
+            paramSet.Add(timerActive.Initialize(moduleRelativePath + "TimerActive"));
             timerActive.Attach(this.checkBoxTimerActive);
-            paramSet.Add(timerInterval.Initialize(localString + "TimerInterval"));
+            paramSet.Add(timerInterval.Initialize(moduleRelativePath + "TimerInterval"));
             timerInterval.Attach(this.numericUpDownTimerInterval);
-            paramSet.Add(eventCounter.Initialize(localString + "EventCounter"));
+            paramSet.Add(eventCounter.Initialize(moduleRelativePath + "EventCounter"));
             eventCounter.Attach(this.numericUpDownEventCounter);
-            paramSet.Add(eventCounterDecrease.Initialize(localString + "EventCounterDecrease"));
+            paramSet.Add(eventCounterDecrease.Initialize(moduleRelativePath + "EventCounterDecrease"));
             eventCounterDecrease.Attach(this.checkBoxEventCounterDecrease);
-            paramSet.Add(eventCounterAddNumber.Initialize(localString + "EventCounterAddNumber"));
+            paramSet.Add(eventCounterAddNumber.Initialize(moduleRelativePath + "EventCounterAddNumber"));
             eventCounterAddNumber.Attach(this.checkBoxAddNumber);
-            paramSet.Add(eventCounterAddTime.Initialize(localString + "EventCounterAddTime"));
+            paramSet.Add(eventCounterAddTime.Initialize(moduleRelativePath + "EventCounterAddTime"));
             eventCounterAddTime.Attach(this.checkBoxAddTime);
-            paramSet.Add(eventCounterAddPosition.Initialize(localString + "EventCounterAddPosition"));
+            paramSet.Add(eventCounterAddPosition.Initialize(moduleRelativePath + "EventCounterAddPosition"));
             eventCounterAddPosition.Attach(this.checkBoxAddPosition);
-            paramSet.Add(eventCounterAddDistance.Initialize(localString + "EventCounterAddDistance"));
+            paramSet.Add(eventCounterAddDistance.Initialize(moduleRelativePath + "EventCounterAddDistance"));
             eventCounterAddDistance.Attach(this.checkBoxAddDistance);
-            paramSet.Add(eventCounterAddText.Initialize(localString + "EventCounterAddText"));
+            paramSet.Add(eventCounterAddText.Initialize(moduleRelativePath + "EventCounterAddText"));
             eventCounterAddText.Attach(this.checkBoxAddText);
-            paramSet.Add(eventCounterText.Initialize(localString + "EventCounterText"));
+            paramSet.Add(eventCounterText.Initialize(moduleRelativePath + "EventCounterText"));
             eventCounterText.Attach(this.textBoxEventText);
  
             paramSet.StateChanged += new ParameterProxySet.StateChangeEventHandler(ParameterSetStateChanged);
@@ -675,11 +675,11 @@ namespace Lornevia.EchoSounderViews.Annotation
                 // is selected again.
                 while (comboBoxAnnotationPort.Items.Count > 1)
                     comboBoxAnnotationPort.Items.RemoveAt(1);
-                foreach (String protocol in availablePortsList)
+                foreach (String port in availablePortsList)
                 {
-                    if (!protocol.Contains("eplay"))
+                    if (!port.Contains("eplay"))
                     {
-                        comboBoxAnnotationPort.Items.Add(protocol);
+                        comboBoxAnnotationPort.Items.Add(port);
                     }
                 }
                 comboBoxAnnotationPort.SelectedIndex = comboBoxAnnotationPort.FindStringExact(annotationPort.GetValue());
@@ -704,7 +704,7 @@ namespace Lornevia.EchoSounderViews.Annotation
                 foreach (String port in availablePortsList)
                 {
                     SerialPortProtocolParameter parameter = new SerialPortProtocolParameter();
-                    parameter.serialPort = port;
+                    parameter.port = port;
                     paramSetPortProtocols.Add(parameter.Initialize(sensorIOControlString + "/" + HWPortManagerString + "/" + port + "/" + ProtocolString));
                 }
                 paramSetPortProtocols.PollValues(serverApplicationPrefix);
@@ -750,7 +750,7 @@ namespace Lornevia.EchoSounderViews.Annotation
         {
             foreach (SerialPortProtocolParameter p in paramSetPortProtocols.Parameters)
             {
-                if (p.serialPort == port)
+                if (p.port == port)
                 {
                     if (p.GetValue() == protocol || p.GetValue() == "None")
                     {
