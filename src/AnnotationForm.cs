@@ -532,15 +532,7 @@ namespace Lornevia.EchoSounderViews.Annotation
                 // get form position
                 int top = stgParams.GetLongValue("Top", this.Bounds.Top);
                 int left = stgParams.GetLongValue("Left", this.Bounds.Left);
-                int width = 0;
-                int height = 0;
- 
-                {
-                    Rectangle rect = (Bounds);
-                    height = rect.Height;
-                    width = Bounds.Width;
-                    SetBounds(left, top, width, height);
-                }
+                SetBounds(left, top, Bounds.Width, Bounds.Height);
  
             }
             catch (Exception)
@@ -698,7 +690,6 @@ namespace Lornevia.EchoSounderViews.Annotation
                 else
                 {
                     paramSetPortProtocols.Terminate();
-                    paramSetPortProtocols = null;
                     paramSetPortProtocols = new ParameterProxySet(parameterServer);
                 }
                 foreach (String port in availablePortsList)
@@ -727,7 +718,6 @@ namespace Lornevia.EchoSounderViews.Annotation
                 else
                 {
                     paramSetSensorPorts.Terminate();
-                    paramSetSensorPorts = null;
                     paramSetSensorPorts = new ParameterProxySet(parameterServer);
                 }
                 foreach (String sensor in sensorsList)
