@@ -43,10 +43,9 @@ namespace Lornevia.EchoSounderViews.Annotation
         public void Event()
         {
             // Update event counter
-            DateTime dt = DateTime.Now;
             // The time is a Windows file time, a UTC tick count, so it can be passed straight to
             // SetParameterByTime_r.
-            ulong time = (ulong)dt.ToFileTime();
+            ulong time = (ulong)DateTime.Now.ToFileTime();
             int annotationNumber = eventCounter;
             if ((bool)eventCounterDecrease)
             {
@@ -168,9 +167,7 @@ namespace Lornevia.EchoSounderViews.Annotation
                 // Subscribe to replay
                 if (parameterServer != null)
                 {
-                    string parameterName;
-
-                    parameterName = serverApplicationPrefix + "/TransceiverMgr/Replay";
+                    string parameterName = serverApplicationPrefix + "/TransceiverMgr/Replay";
                     int result;
                     // The cookie identifies replay changes in NotifyValueChanged.
                     parameterServer.Subscribe_r(parameterName, this, out replayCookie, out result);
@@ -637,7 +634,7 @@ namespace Lornevia.EchoSounderViews.Annotation
 
         private void TimerActiveChanged()
         {
-            if ((Boolean)timerActive == true)
+            if ((bool)timerActive)
                 StartTimer();
             else
                 StopTimer();

@@ -199,8 +199,7 @@ namespace Lornevia.EchoSounderViews.Annotation
 		{
 			if (parameterServer != null)
 			{
-				DateTime dt = DateTime.Now;
-				UInt64 time = (UInt64)dt.ToFileTime();
+				UInt64 time = (UInt64)DateTime.Now.ToFileTime();
 				int result = 0;
 				String parameterName = serverApplicationPrefix + "/AnnotationManager/AnnotationText";
 				parameterServer.SetParameterByTime(parameterName, textBoxAnnotationTextInput.Text, time, this, out result);
