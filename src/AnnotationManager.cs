@@ -124,7 +124,7 @@ namespace Lornevia.EchoSounderViews.Annotation
              }
         #endregion
 
-        #region IObjecRunControl Members
+        #region IObjectRunControl Members
 
         /// <summary>
         /// The replay subscription is always made. For the application named BI60 (any letter
@@ -679,7 +679,7 @@ namespace Lornevia.EchoSounderViews.Annotation
         private String Position2String(double latitude, double longitude, String formatLatitude, String formatLongitude)
         {
             String NS = "N";
-            latitude = Pos2Deg(latitude);
+            latitude = Degrees2DegreesMinutes(latitude);
             if (latitude < 0.0)
             {
                 NS = "S";
@@ -687,7 +687,7 @@ namespace Lornevia.EchoSounderViews.Annotation
             }
             String WE = "E";
 
-            longitude = Pos2Deg(longitude);
+            longitude = Degrees2DegreesMinutes(longitude);
             if (longitude < 0.0)
             {
                 WE = "W";
@@ -701,10 +701,10 @@ namespace Lornevia.EchoSounderViews.Annotation
         /// Converts decimal degrees to the ddmm.mmmm form. Truncating toward zero keeps the same
         /// sign on degrees and minutes. Examples: 54.5 becomes 5430, and -10.25 becomes -1015.
         /// </summary>
-        private double Pos2Deg(double pos)
+        private double Degrees2DegreesMinutes(double pos)
         {
-            double f = 60.0 * (pos - (int)pos);
-            return 100.0 * (int)pos + f;
+            double minutes = 60.0 * (pos - (int)pos);
+            return 100.0 * (int)pos + minutes;
         }
         #endregion
 
